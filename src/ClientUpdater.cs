@@ -86,7 +86,12 @@ public static class AurenUpdater
     }
     private static readonly string Root = ResolveGameRoot();
     private static readonly string State = Path.Combine(Root, ".auren-updater");
+#if DEBUG
+    // Debug builds trust the public half of the stand-in update server's key (stubs/UpdateServer/release-key.xml).
+    private const string PublicKey = "<RSAKeyValue><Modulus>mcEwsEOmoWC5lNCGu+VZ18ofj3J+D5FA0dv2m1FaXG+PEDEYc6lgaUi8WusLfrlPD6OQPmw5GxNFcBFuBtC/fBKzExOeY5BBXR9yDcgZUFUWvNUzu3bfMy/tA5Aq11CGTrBJodN8OHkQc5jZpb8SVwuLjt5IKLeAtMCISJI3GV+SIQZUIP9d4YiEqtRJhxny08bHX3Oru185eBuyOGxIRjcPXRifshdLAuzv/S5TnMhWaZ2GJDsQGlnmaJaDkF4buMUkH+6VlZmek6Rx9sVZlPELEN5SkvTYCy52TK0ja9A/E2Kb0wPklafeugt7hVq76qrWlkK1eYO9KkPgtHm4MyCP4HjZihJl4yWuZDhoM2AqUYlFSaZoj/v6SYsqC8fWPUG5Ufj7HAIov0R4wx0vP7OhjdxMP0uSX/4te6SCYVIBWMm2H08yd/+mibdGgAOxpfIIMiRwhjmqQbzC7nwcljo4tRayC400pj4cjD7+BJ5cns15XczHYldRHY/jLh/V</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+#else
     private const string PublicKey = "<RSAKeyValue><Modulus>tyXvzEEGIMvr3VV22B/lZJVBBAUynj/e3+8DMPqSrCgDSkLaCIs1E6dJ8ksvHk/u6+L016o3s2Nq4niIMJc95hqr/kP7BsiIH9fCGZqXePopwHVPtrqqswJYRCcRig0E9WlBAo2NxbPdYczbU0f4tCMyjBXR9wVgbkKJjzsjWxoOXzpUrFEimt3dB8mEVOH7wcB9aI8Jj/WQcOdzWrY+45yG0p+7ujjqxu21RQMYQm4P6F0UGI7JQeBfVLXIEjz0YeM9qH/uWxntaqZ61wcbRoqg7edmI7oAUYWeKpMoDtT0rFdt5PKPIm6wjl2VUFa5QuzPk44ueZmWcH8N5lgMSFtxWJu2bZyua6Zk21oIoqXdrYwmHAbiJudASaYtddIv6ghLsSgx5KlUK/Akj7y/BuKidV/De7NugXDGiNz0ye/MX2xnCT/HbanJ9TNt1Uim8qaTWbKghUuP91Vy9f4eKMmWeqZLz/QbBUNhPUeymmaDCRaUan6snW7lQ3zipMPV</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+#endif
     private const int ChunkSize = 65536;
     private static Action<string> Status;
 
