@@ -66,8 +66,9 @@ public class LauncherTests : IDisposable
         Assert.Equal(data.Length - Chunk, stats.GetProperty("reused_bytes").GetInt64());
         Assert.Equal(2, stats.GetProperty("changed_files").GetInt32());
         Assert.Equal(0, Run("--update-only"));
-        Assert.Equal(0, Stats().GetProperty("changed_files").GetInt32());
-        Assert.Equal(0, Stats().GetProperty("downloaded_bytes").GetInt64());
+        stats = Stats();
+        Assert.Equal(0, stats.GetProperty("changed_files").GetInt32());
+        Assert.Equal(0, stats.GetProperty("downloaded_bytes").GetInt64());
     }
 
     [Fact]
